@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lordetro.Em2s.Application.BuildingBlocks.Modularity;
+using Lordetro.Em2s.Application.Reporting.Dynamic;
 
 namespace Lordetro.Em2s.Application.Reporting;
 
@@ -9,5 +10,8 @@ public static class ReportingCoreExtensions
     {
         var services = context.Services;
         services.Configure<ReportOptions>(context.Configuration.GetSection(ReportOptions.SectionName));
+        services.AddScoped<IDynamicReportService, DynamicReportService>();
+        services.AddScoped<IDynamicReportEntityProvider, DynamicReportEntityProvider>();
+        services.AddScoped<IDynamicReportGenerationService, DynamicReportGenerationService>();
     }
 }
