@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lordetro.Em2s.Application.BuildingBlocks.Modularity;
 using Lordetro.Em2s.Application.Reporting.Dynamic;
+using Lordetro.Em2s.Application.Reporting.User;
 
 namespace Lordetro.Em2s.Application.Reporting;
 
@@ -13,5 +14,8 @@ public static class ReportingCoreExtensions
         services.AddScoped<IDynamicReportService, DynamicReportService>();
         services.AddScoped<IDynamicReportEntityProvider, DynamicReportEntityProvider>();
         services.AddScoped<IDynamicReportGenerationService, DynamicReportGenerationService>();
+        services.AddScoped<IReportAttachmentService, ReportAttachmentService>();
+        services.AddScoped<IReportTemplateLibraryCategoryService, ReportTemplateLibraryCategoryService>();
+        services.AddScoped<IReportTemplateLibraryService, ReportTemplateLibraryService>();
     }
 }

@@ -20,20 +20,8 @@ public class DynamicReportService(ReportingDbContext db, IHierarchyService hiera
     public Task<DynamicReport?> GetAsync(Guid id, CancellationToken cancellationToken = default) =>
         db.DynamicReports.FirstOrDefaultAsync(r => r.Id == id, cancellationToken);
 
-    public async Task<DynamicReport> UpsertAsync(DynamicReport report, CancellationToken cancellationToken = default)
-    {
-        if (await db.DynamicReports.AnyAsync(r => r.Id == report.Id, cancellationToken))
-        {
-            db.Update(report);
-        }
-        else
-        {
-            db.Add(report);
-        }
-
-        await db.SaveChangesAsync(cancellationToken);
-        return report;
-    }
+    public Task<DynamicReport> UpsertAsync(DynamicReport report, CancellationToken cancellationToken = default) =>
+        db.UpsertAsync(report, report.Id, cancellationToken);
 
     public async Task<bool> DeleteAsync(Guid id, CancellationToken cancellationToken = default) =>
         await db.DynamicReports.Where(r => r.Id == id).ExecuteDeleteAsync(cancellationToken) > 0;

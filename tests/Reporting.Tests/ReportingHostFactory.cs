@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using RallavikSystems.Em2s.Execution;
+using Lordetro.Em2s.Application.Scheduler;
 
 namespace Reporting.Tests;
 
@@ -41,6 +43,29 @@ public class ReportingHostFactory : WebApplicationFactory<Program>
     {
         var scope = Services.CreateScope();
         return scope.ServiceProvider.GetRequiredService<T>();
+    }
+
+    // Runs a task as the module registered it with the scheduler; returns its progress reports.
+    public List<(int Current, int Total)> RunTask(string name)
+    {
+        var context = new TaskContext(Services);
+        Services.GetServices<ScheduledTask>().Single(t => t.Name.ToString() == name).Factory(Services).Execute(context);
+        return context.Reports;
+    }
+
+    private class TaskContext(IServiceProvider services) : ITaskExecutionContext, ITaskProgress
+    {
+        public List<(int, int)> Reports { get; } = [];
+
+        public ITaskApplication Application => this;
+
+        public ITaskProgress Progress => this;
+
+        public CancellationToken CancellationToken => CancellationToken.None;
+
+        public T GetService<T>() where T : notnull => services.GetRequiredService<T>();
+
+        public void Report(int current, int total) => Reports.Add((current, total));
     }
 }
 

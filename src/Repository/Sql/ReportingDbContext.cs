@@ -4,12 +4,39 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Lordetro.Em2s.Application.BuildingBlocks.Modularity;
 using Lordetro.Em2s.Application.Reporting.Dynamic;
+using Lordetro.Em2s.Application.Reporting.User;
 
 namespace Lordetro.Em2s.Application.Reporting.Repository.Sql;
 
 public class ReportingDbContext(DbContextOptions<ReportingDbContext> options) : DbContext(options)
 {
     public DbSet<DynamicReport> DynamicReports => Set<DynamicReport>();
+
+    public DbSet<Report> Reports => Set<Report>();
+
+    public DbSet<ReportTemplateAttachment> ReportTemplateAttachments => Set<ReportTemplateAttachment>();
+
+    public DbSet<ReportTemplateLibraryCategory> ReportTemplateLibraryCategories => Set<ReportTemplateLibraryCategory>();
+
+    public DbSet<ReportTemplateLibrary> ReportTemplateLibraries => Set<ReportTemplateLibrary>();
+
+    // Inserts the row, or replaces the one with that id.
+    public async Task<T> UpsertAsync<T>(T entity, Guid id, CancellationToken cancellationToken) where T : class
+    {
+        if (await Set<T>().AnyAsync(e => EF.Property<Guid>(e, "Id") == id, cancellationToken))
+        {
+            Update(entity);
+        }
+        else
+        {
+            Add(entity);
+        }
+
+        await SaveChangesAsync(cancellationToken);
+        return entity;
+    }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder) => modelBuilder.Entity<Report>().Ignore(r => r.Template);
 }
 
 public static class ReportingDatabaseInfrastructure
