@@ -17,5 +17,11 @@ public static class ReportingCoreExtensions
         services.AddScoped<IReportAttachmentService, ReportAttachmentService>();
         services.AddScoped<IReportTemplateLibraryCategoryService, ReportTemplateLibraryCategoryService>();
         services.AddScoped<IReportTemplateLibraryService, ReportTemplateLibraryService>();
+        services.AddScoped<IReportService, ReportService>();
+        services.AddScoped<IReportTypeService, ReportTypeService>();
+        services.AddScoped<IReportDataFilterService, ReportDataFilterService>();
+        services.AddScoped<IReportExecutionService, ReportExecutionService>();
+        services.AddScoped<IReportLogService, ReportLogService>();
+        services.AddScoped<IReportSubscriptionService, ReportSubscriptionService>();
     }
 }

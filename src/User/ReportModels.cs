@@ -22,6 +22,9 @@ public record Report
 
     // Filled only when asked for with ReportQueryExpandType.Template; not stored.
     public ReportTemplateAttachment? Template { get; init; }
+
+    public Report With(ReportCreationRequest request) =>
+        this with { ParentId = request.ParentId, Name = request.Name, TypeId = request.TypeId, TemplateId = request.TemplateId };
 }
 
 public enum ReportQueryExpandType

@@ -36,3 +36,8 @@ public interface IReportTypeService
 {
     IEnumerable<ReportType> GetReportTypes();
 }
+
+public class ReportTypeService : IReportTypeService
+{
+    public IEnumerable<ReportType> GetReportTypes() => ReportType.All;
+}

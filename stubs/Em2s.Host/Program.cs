@@ -27,7 +27,8 @@ services.AddScoped<IAuthorizationChecker>(sp => sp.GetRequiredService<Authorizat
 var module = new ReportingModule();
 module.Initialize(new RuntimeInitializationContext(services, builder.Configuration));
 module.InitializeInfrastructure(new InfrastructureInitializationContext(services, builder.Configuration));
-module.ConfigureMvc(services.AddControllers());
+// Query parameters such as dataFilterId are optional unless marked required.
+module.ConfigureMvc(services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true));
 var grants = new GrantRegistry();
 module.ConfigureAuthorization(grants);
 services.AddSingleton(grants);

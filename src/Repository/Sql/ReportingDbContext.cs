@@ -14,6 +14,12 @@ public class ReportingDbContext(DbContextOptions<ReportingDbContext> options) : 
 
     public DbSet<Report> Reports => Set<Report>();
 
+    public DbSet<ReportHistoryEntry> ReportHistoryEntries => Set<ReportHistoryEntry>();
+
+    public DbSet<ReportLog> ReportLogs => Set<ReportLog>();
+
+    public DbSet<ReportSubscription> ReportSubscriptions => Set<ReportSubscription>();
+
     public DbSet<ReportTemplateAttachment> ReportTemplateAttachments => Set<ReportTemplateAttachment>();
 
     public DbSet<ReportTemplateLibraryCategory> ReportTemplateLibraryCategories => Set<ReportTemplateLibraryCategory>();
