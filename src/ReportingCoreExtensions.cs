@@ -23,5 +23,6 @@ public static class ReportingCoreExtensions
         services.AddScoped<IReportExecutionService, ReportExecutionService>();
         services.AddScoped<IReportLogService, ReportLogService>();
         services.AddScoped<IReportSubscriptionService, ReportSubscriptionService>();
+        services.AddScoped<IReportPublisher, ReportPublisher>();
     }
 }
