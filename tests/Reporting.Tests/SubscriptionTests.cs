@@ -20,8 +20,8 @@ public class SubscriptionTests(ReportingHostFactory host) : IClassFixture<Report
 
     private string[] Outbox(string subscriber)
     {
-        var folder = Path.Combine(host.Folder, "outbox", subscriber);
-        return Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(Path.GetFileName).ToArray()! : [];
+        var folder = new DirectoryInfo(Path.Combine(host.Folder, "outbox", subscriber));
+        return folder.Exists ? folder.GetFiles("*", SearchOption.AllDirectories).Select(f => f.Name).ToArray() : [];
     }
 
     [Fact]

@@ -57,7 +57,7 @@ public class UserReportTests(ReportingHostFactory host) : IClassFixture<Reportin
         var id = await SaveAsync(Energy);
         await alice.PutAsJsonAsync($"{Api}/{id}", new ReportCreationRequest(Energy, "Second", 2, await TemplateFileAsync()));
         await alice.PutAsJsonAsync($"{Api}/{id}", new ReportCreationRequest(Energy, "Third", 2, await TemplateFileAsync()));
-        Task<List<ReportHistoryEntry>> History(string query) => host.Client("bob").GetAsync($"{Api}/history/Workspace/{id}?take=10&{query}").Result.ReadAsync<List<ReportHistoryEntry>>();
+        async Task<List<ReportHistoryEntry>> History(string query) => await (await host.Client("bob").GetAsync($"{Api}/history/Workspace/{id}?take=10&{query}")).ReadAsync<List<ReportHistoryEntry>>();
 
         var all = await History("skip=0");
         var from = (await History($"fromDate={all[1].Date:O}Z")).Select(e => e.Id);
@@ -93,7 +93,8 @@ public class UserReportTests(ReportingHostFactory host) : IClassFixture<Reportin
         var id = await SaveAsync(Energy);
 
         var clone = await (await alice.PostAsync($"{Api}/clone/Workspace/{Energy}/{id}", null)).ReadAsync<ReportReference>();
-        var (source, copy) = (await alice.GetAsync($"{Api}/Workspace/{id}").Result.ReadAsync<Report>(), await alice.GetAsync($"{Api}/Workspace/{clone.Id}").Result.ReadAsync<Report>());
+        var source = await (await alice.GetAsync($"{Api}/Workspace/{id}")).ReadAsync<Report>();
+        var copy = await (await alice.GetAsync($"{Api}/Workspace/{clone.Id}")).ReadAsync<Report>();
 
         Assert.NotEqual(id, clone.Id);
         Assert.Equal((source.Name, source.ParentId, source.TypeId, source.TemplateId), (copy.Name, copy.ParentId, copy.TypeId, copy.TemplateId));
