@@ -28,7 +28,7 @@ public class ReportExecutionService(IReportService reportService, IReportDataFil
             ? hierarchyService.GetNode(hierarchyService.GetDefinition(name), report.ParentId).Node.Name
             : (await dataFilterService.GetReportDataFilters(hierarchyName, reportId, cancellationToken)).FirstOrDefault(f => f.Id == dataFilterId)?.Name
               ?? throw new ArgumentException($"Data filter {dataFilterId} is not one of report {reportId}", nameof(dataFilterId));
-        var type = ReportType.All.Single(t => t.Id == report.TypeId);
+        var type = ReportType.FromId(report.TypeId);
         var (start, end) = type.GetPeriod(date);
         var source = new { report.Name, Type = type.Name, Path = hierarchyService.ConstructPathFromHierarchy(name, report.ParentId), Filter = filter, PeriodStart = start, PeriodEnd = end };
 

@@ -41,12 +41,12 @@ public class ReportPublisher(ReportingDbContext db, IReportExecutionService exec
 
     // Due when never published, or when the period of its report's type that held the last publication has ended.
     public static bool IsDue(ReportSubscription subscription, Report report, DateTime now) =>
-        subscription.LastPublishedAt is not { } last || ReportType.All.Single(t => t.Id == report.TypeId).GetPeriod(last).End <= now;
+        subscription.LastPublishedAt is not { } last || ReportType.FromId(report.TypeId).GetPeriod(last).End <= now;
 
     private async Task PublishAsync(ReportSubscription subscription, Report report, DateTime now, CancellationToken cancellationToken)
     {
         var file = await executionService.RenderAsync((string)DefaultHierarchyDefinitions.WorkspaceHierarchy, report.Id, "docx", now, null, cancellationToken);
-        var type = ReportType.All.Single(t => t.Id == report.TypeId);
+        var type = ReportType.FromId(report.TypeId);
         var (start, end) = type.GetPeriod(now);
         var notification = new ReportPublishedNotification(report.Name, type.Name, start, end);
         await notificationService.SendAsync(ReportPublishedNotification.TemplateName, subscription.Subscriber, notification.ToValues(), file.FileName, file.Content, cancellationToken);

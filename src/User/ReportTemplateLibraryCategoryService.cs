@@ -25,7 +25,8 @@ public class ReportTemplateLibraryCategoryService(ReportingDbContext db) : IRepo
 
     public async Task<ReportTemplateCategoryReference> SaveAsync(ReportTemplateLibraryCategoryCreationRequest request, CancellationToken cancellationToken = default)
     {
-        var category = await db.UpsertAsync(new ReportTemplateLibraryCategory(request.Id ?? Guid.NewGuid(), request.Name), request.Id ?? Guid.Empty, cancellationToken);
+        var category = new ReportTemplateLibraryCategory(request.Id ?? Guid.NewGuid(), request.Name);
+        await db.UpsertAsync(category, category.Id, cancellationToken);
         return new ReportTemplateCategoryReference(category.Id);
     }
 

@@ -31,7 +31,7 @@ public class ReportTemplateLibraryService(ReportingDbContext db, ITimeService ti
     public async Task<ReportTemplateLibraryReference> SaveAsync(ReportTemplateLibraryCreationRequest request, CancellationToken cancellationToken = default)
     {
         var template = new ReportTemplateLibrary(request.Id ?? Guid.NewGuid(), request.Name, request.CategoryId, request.TemplateId);
-        await db.UpsertAsync(template, request.Id ?? Guid.Empty, cancellationToken);
+        await db.UpsertAsync(template, template.Id, cancellationToken);
         return new ReportTemplateLibraryReference(template.Id);
     }
 

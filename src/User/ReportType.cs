@@ -29,6 +29,8 @@ public sealed class ReportType
         return (start, nextPeriodStart(start));
     }
 
+    public static ReportType FromId(int id) => All.Single(t => t.Id == id);
+
     public ReportTypeResultModel ToModel() => new(Id, Name);
 }
 
