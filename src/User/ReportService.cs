@@ -76,16 +76,16 @@ public class ReportService(ReportingDbContext db, IHierarchyService hierarchySer
     public async Task<ReportReference> CloneAsync(Guid reportId, string? userId, CancellationToken cancellationToken = default)
     {
         var report = await FindAsync(reportId, cancellationToken);
-        return await StoreAsync(report with { Id = Guid.NewGuid(), CreatedBy = userId, CreatedAt = timeService.GetCurrentUtcTime(), ModifiedBy = null, ModifiedAt = null }, "Created", cancellationToken);
+        return await StoreAsync(report with { Id = Guid.NewGuid(), CreatedBy = userId, CreatedAt = timeService.GetCurrentUtcTime(), ModifiedBy = null, ModifiedAt = null }, "Created", userId, cancellationToken);
     }
 
     public Task<ReportReference> SaveAsync(ReportCreationRequest request, string? userId, CancellationToken cancellationToken = default) =>
-        StoreAsync(new Report { Id = Guid.NewGuid(), CreatedBy = userId, CreatedAt = timeService.GetCurrentUtcTime() }.With(request), "Created", cancellationToken);
+        StoreAsync(new Report { Id = Guid.NewGuid(), CreatedBy = userId, CreatedAt = timeService.GetCurrentUtcTime() }.With(request), "Created", userId, cancellationToken);
 
     public async Task<ReportReference> UpdateAsync(Guid reportId, ReportCreationRequest request, string? userId, CancellationToken cancellationToken = default)
     {
         var report = await FindAsync(reportId, cancellationToken);
-        return await StoreAsync(report.With(request) with { ModifiedBy = userId, ModifiedAt = timeService.GetCurrentUtcTime() }, "Updated", cancellationToken);
+        return await StoreAsync(report.With(request) with { ModifiedBy = userId, ModifiedAt = timeService.GetCurrentUtcTime() }, "Updated", userId, cancellationToken);
     }
 
     public async Task<ReportTemplateAttachment> DownloadTemplateFileAsync(Guid templateId, CancellationToken cancellationToken = default) =>
@@ -101,9 +101,9 @@ public class ReportService(ReportingDbContext db, IHierarchyService hierarchySer
             : report;
 
     // Inserts or replaces the report and writes its history entry with the user and time of the change.
-    private async Task<ReportReference> StoreAsync(Report report, string action, CancellationToken cancellationToken)
+    private async Task<ReportReference> StoreAsync(Report report, string action, string? userId, CancellationToken cancellationToken)
     {
-        var entry = new ReportHistoryEntry(Guid.NewGuid(), report.Id, timeService.GetCurrentUtcTime(), report.ModifiedBy ?? report.CreatedBy, action);
+        var entry = new ReportHistoryEntry(Guid.NewGuid(), report.Id, timeService.GetCurrentUtcTime(), userId, action);
         db.Add(entry);
         await db.UpsertAsync(report, report.Id, cancellationToken);
         return new ReportReference(report.Id);
