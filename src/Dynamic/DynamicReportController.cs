@@ -150,9 +150,9 @@ public class DynamicReportController : ControllerBase
         }
 
         // The route ID is used, so the body cannot retarget a different report; the upsert
-        // replaces every field, including Template.
+        // replaces every field, and a body without a template keeps the stored one.
         var report = await ToModelAsync(id, reportDto);
-        var updatedReport = await reportService.UpsertAsync(report, cancellationToken);
+        var updatedReport = await reportService.UpsertAsync(report with { Template = reportDto.Template ?? persistedReport.Template }, cancellationToken);
 
         return await this.ToDtoAsync(updatedReport);
     }

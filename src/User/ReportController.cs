@@ -234,6 +234,13 @@ namespace Lordetro.Em2s.Application.Reporting.User
                     return Forbid();
                 }
 
+                var report = await reportConfigurationService.GetAsync((string)DefaultHierarchyDefinitions.WorkspaceHierarchy, reportId, ReportQueryExpandType.None, cancellationToken);
+
+                if (!await ReportingAuthorizationCheckerHelper.CanEditReportsAsync(authorizationChecker, report.ParentId))
+                {
+                    return Forbid();
+                }
+
                 return await reportConfigurationService.UpdateAsync(reportId, request, identityService.CurrentUserId, cancellationToken);
             }
             catch (ReportNotFoundException)

@@ -62,10 +62,11 @@ public class DynamicReportTests(ReportingHostFactory host) : IClassFixture<Repor
     {
         var report = await CreateAsync(BuildingA);
 
-        var updated = await (await host.Client("bob").PutAsJsonAsync($"{Api}/{report.Id}", Edit(BuildingA, "Renamed"))).ReadAsync<DynamicReportDto>();
+        var updated = await (await host.Client("bob").PutAsJsonAsync($"{Api}/{report.Id}", Edit(BuildingA, "Renamed") with { Template = null })).ReadAsync<DynamicReportDto>();
         var moved = await host.Client("bob").PutAsJsonAsync($"{Api}/{report.Id}", Edit(BuildingB));
 
         Assert.Equal((report.Id, "Renamed"), (updated.Id, updated.Name));
+        Assert.Equal(Template, await host.Client("bob").GetByteArrayAsync($"{Api}/{report.Id}/template"));
         Assert.Equal(HttpStatusCode.Forbidden, moved.StatusCode);
     }
 

@@ -26,6 +26,7 @@ public class ReportingHostFactory : WebApplicationFactory<Program>
         builder.UseSetting("ConnectionStrings:Reporting", $"Data Source={Path.Combine(Folder, "reporting.db")};Pooling=False");
         builder.UseSetting("Em2s:Outbox", Path.Combine(Folder, "outbox"));
         builder.UseSetting("Em2s:Scheduler:Enabled", "false");
+        builder.UseSetting($"Em2s:Users:carol:{Energy}:0", "EditReports");
     }
 
     public HttpClient Client(string? user = "alice")

@@ -34,6 +34,10 @@ public class UserReportTests(ReportingHostFactory host) : IClassFixture<Reportin
         Assert.Equal(HttpStatusCode.NotFound, (await alice.PutAsJsonAsync($"{Api}/{Guid.NewGuid()}", request)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await host.Client("bob").PostAsJsonAsync(Api, request)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await host.Client("bob").PutAsJsonAsync($"{Api}/{id}", request)).StatusCode);
+
+        // carol may edit in Energy only: a report stored elsewhere stays out of her reach.
+        await (await host.Client("carol").PutAsJsonAsync($"{Api}/{id}", request)).ReadAsync<ReportReference>();
+        Assert.Equal(HttpStatusCode.Forbidden, (await host.Client("carol").PutAsJsonAsync($"{Api}/{await SaveAsync(Maintenance)}", request)).StatusCode);
     }
 
     [Fact]
