@@ -91,7 +91,7 @@ internal class TaskScheduler(IEnumerable<ScheduledTask> tasks, IServiceProvider 
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        // The tests turn it off with Em2s:Scheduler:Enabled=false and call the tasks' services themselves.
+        // The tests turn it off with Em2s:Scheduler:Enabled=false and run the registered tasks themselves.
         if (!configuration.GetValue("Em2s:Scheduler:Enabled", true))
         {
             return;
