@@ -62,11 +62,11 @@ namespace Lordetro.Em2s.Application.Reporting.Dynamic
             };
             // Entities are looked up only after the permission check above, so a user without
             // rights under the node learns nothing about what it contains.
-            var animatronics = await entityProvider.GetAllAsync(query);
+            var entities = await entityProvider.GetAllAsync(query);
 
             // Proyectar el resultado en los DTOs de salida del endpoint.
-            var result = animatronics
-                .Select(node => new DynamicReportEntityDto(node.Id, (string)node.Name))
+            var result = entities
+                .Select(node => new DynamicReportEntityDto(node.Id, node.Name))
                 .Distinct()
                 .ToList();
 
