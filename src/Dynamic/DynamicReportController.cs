@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using FendaVia.Em2s.Hierarchies;
 using FendaVia.Em2s.Metadata;
@@ -78,7 +79,7 @@ public class DynamicReportController : ControllerBase
 
     [HttpGet("{id}/template")]
     [Grant("EditDynamicReports")]
-    [ProducesResponseType(typeof(FileResult), 200)]
+    [ProducesResponseType(typeof(FileResult), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetTemplate(Guid id, CancellationToken cancellationToken = default)
     {
         var report = await reportService.GetAsync(id, cancellationToken);

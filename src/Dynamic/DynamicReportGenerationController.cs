@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using FendaVia.Em2s;
 using Lordetro.Em2s.Application.Authorization;
@@ -40,7 +41,7 @@ namespace Lordetro.Em2s.Application.Reporting.Dynamic
         /// <param name="cancellationToken">Token de cancelación de la tarea.</param>
         /// <returns>Respuesta con el documento.</returns>
         [HttpPost()]
-        [ProducesResponseType(typeof(FileResult), 200)]
+        [ProducesResponseType(typeof(FileResult), StatusCodes.Status200OK)]
         public async Task<IActionResult> Generate(DynamicReportGenerationQueryDto queryDto, CancellationToken cancellationToken = default)
         {
             // Consultar el informe de entrada.
@@ -64,7 +65,7 @@ namespace Lordetro.Em2s.Application.Reporting.Dynamic
         /// <param name="cancellationToken">Token de cancelación de la tarea.</param>
         /// <returns>Respuesta con el documento.</returns>
         [HttpPost("test")]
-        [ProducesResponseType(typeof(FileResult), 200)]
+        [ProducesResponseType(typeof(FileResult), StatusCodes.Status200OK)]
         public async Task<IActionResult> GenerateTest(DynamicReportTestGenerationQueryDto queryDto, CancellationToken cancellationToken = default)
         {
             // Crear el informe de entrada a partir de los datos de entrada.

@@ -25,8 +25,8 @@ public class ReportTemplateLibraryCategoryController : ControllerBase
     /// Gets a report template category.
     /// </summary>
     [HttpGet("{categoryId:guid}")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(string), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status404NotFound)]
     public async Task<ActionResult<ReportTemplateLibraryCategory>> GetCategoryAsync(Guid categoryId, CancellationToken cancellationToken)
     {
         try
@@ -44,7 +44,7 @@ public class ReportTemplateLibraryCategoryController : ControllerBase
     /// <summary>
     /// Gets the complete list of categories.
     /// </summary>
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpGet("list")]
     public async Task<ActionResult<ICollection<ReportTemplateLibraryCategory>>> GetAllAsync(CancellationToken cancellationToken)
     {
@@ -56,7 +56,7 @@ public class ReportTemplateLibraryCategoryController : ControllerBase
     /// <summary>
     /// Saves the provided template category (creating a new one if it doesn't exist).
     /// </summary>
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpPost]
     public async Task<ActionResult<ReportTemplateCategoryReference>> SaveCategoryAsync(ReportTemplateLibraryCategoryCreationRequest request, CancellationToken cancellationToken)
     {
@@ -68,8 +68,8 @@ public class ReportTemplateLibraryCategoryController : ControllerBase
     /// <summary>
     /// Deletes the template category with the specified ID.
     /// </summary>
-    [ProducesResponseType(204)]
-    [ProducesResponseType(typeof(string), 404)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status404NotFound)]
     [HttpDelete("{categoryId:guid}")]
     public async Task<ActionResult> DeleteCategoryAsync(Guid categoryId, CancellationToken cancellationToken)
     {

@@ -25,8 +25,8 @@ public class ReportTemplateLibraryController : ControllerBase
     /// <summary>
     /// Gets a report template.
     /// </summary>
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(string), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status404NotFound)]
     [HttpGet("{templateId:guid}")]
     public async Task<ActionResult<ReportTemplateLibrary>> GetTemplateAsync(Guid templateId, CancellationToken cancellationToken)
     {
@@ -43,8 +43,8 @@ public class ReportTemplateLibraryController : ControllerBase
     /// <summary>
     /// Saves the provided template.
     /// </summary>
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(string), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status404NotFound)]
     [HttpPost("{dedicatedTemplateId:guid}")]
     public async Task<ActionResult<ReportTemplateLibraryReference>> SaveTemplateFromTemplateAsync(Guid dedicatedTemplateId, [FromBody] ReportTemplateLibraryCreationFromTemplateRequest request, CancellationToken cancellationToken)
     {
@@ -63,7 +63,7 @@ public class ReportTemplateLibraryController : ControllerBase
     /// <summary>
     /// Saves the provided template.
     /// </summary>
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpPost()]
     public async Task<ActionResult<ReportTemplateLibraryReference>> SaveTemplateAsync([FromBody] ReportTemplateLibraryCreationRequest request, CancellationToken cancellationToken)
     {
@@ -75,8 +75,8 @@ public class ReportTemplateLibraryController : ControllerBase
     /// <summary>
     /// Deletes the template with the specified ID.
     /// </summary>
-    [ProducesResponseType(204)]
-    [ProducesResponseType(typeof(string), 404)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status404NotFound)]
     [HttpDelete("{templateId:guid}")]
     public async Task<ActionResult> DeleteTemplateAsync(Guid templateId, CancellationToken cancellationToken)
     {
@@ -96,8 +96,8 @@ public class ReportTemplateLibraryController : ControllerBase
     /// <summary>
     /// Downloads the provided template.
     /// </summary>
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(string), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status404NotFound)]
     [Produces(typeof(FileStreamResult))]
     [HttpGet("download/{templateId:guid}")]
     public async Task<ActionResult> DownloadFileAsync(Guid templateId, CancellationToken cancellationToken)
@@ -121,7 +121,7 @@ public class ReportTemplateLibraryController : ControllerBase
     /// <summary>
     /// Gets the complete list of templates.
     /// </summary>
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpGet("list")]
     public async Task<ActionResult<ICollection<ReportTemplateLibrary>>> GetAllAsync(CancellationToken cancellationToken)
     {
