@@ -55,7 +55,7 @@ public class ReportingModule : ModuleBase
             {
                 // The document name must match the GroupName on the reporting controllers, or
                 // their endpoints are left out of this document.
-                openApiOptions.AddScopedOpenApiDocument<ReportingModule>("em2s.reporting.v2", "EM2S Reporting");
+                openApiOptions.AddScopedOpenApiDocument<ReportingModule>(ApiGroupNames.ReportingV2, "EM2S Reporting");
             });
         });
 

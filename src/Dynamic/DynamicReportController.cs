@@ -14,7 +14,7 @@ namespace Lordetro.Em2s.Application.Reporting.Dynamic;
 /// content also need EditDynamicReports, and each action checks the specific node too.
 /// </summary>
 [ApiController]
-[ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+[ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
 [Route("api/em2s.reporting/dynamic-report")]
 [Grant("GenerateDynamicReports")]
 public class DynamicReportController : ControllerBase

@@ -11,7 +11,7 @@ namespace Lordetro.Em2s.Application.Reporting.Dynamic
     /// </summary>
     [ApiController()]
     [Route("api/em2s.reporting/dynamic-report-generation")]
-    [ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+    [ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
     [Grant("GenerateDynamicReports")]
     public class DynamicReportGenerationController : ControllerBase
     {

@@ -9,7 +9,7 @@ namespace Lordetro.Em2s.Application.Reporting.User;
 /// </summary>
 [Route("api/em2s.reporting/attachments")]
 [ApiController]
-[ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+[ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
 [Grant("EditReports")]
 public class ReportAttachmentController : ControllerBase
 {

@@ -17,7 +17,7 @@ namespace Lordetro.Em2s.Application.Reporting.User
 {
     [ApiController]
     [Route("api/em2s.reporting/report")]
-    [ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+    [ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
     public class ReportController : ControllerBase
     {
         private readonly IAuthorizationChecker authorizationChecker;

@@ -9,7 +9,7 @@ namespace Lordetro.Em2s.Application.Reporting.User
 {
     [Route("api/em2s.reporting/datafilter")]
     [ApiController]
-    [ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+    [ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
     public class ReportDataFilterController : ControllerBase
     {
         private readonly IReportDataFilterService reportDataFilterService;

@@ -13,7 +13,7 @@ namespace Lordetro.Em2s.Application.Reporting.User
 {
     [Route("api/em2s.reporting/execution")]
     [ApiController]
-    [ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+    [ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
     public class ReportExecutionController : ControllerBase
     {
         private readonly IReportService reportConfigurationService;

@@ -7,7 +7,7 @@ namespace Lordetro.Em2s.Application.Reporting.User
 {
     [Route("api/em2s.reporting/logs")]
     [ApiController]
-    [ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+    [ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
     public class ReportLogController : ControllerBase
     {
         private readonly IReportLogService reportLogService;

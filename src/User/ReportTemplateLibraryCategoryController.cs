@@ -9,7 +9,7 @@ namespace Lordetro.Em2s.Application.Reporting.User;
 /// Every action here requires the EditReports grant, including the read-only category lookups.
 /// </summary>
 [ApiController]
-[ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+[ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
 [Route("api/em2s.reporting/template-categories")]
 [Grant("EditReports")]
 public class ReportTemplateLibraryCategoryController : ControllerBase

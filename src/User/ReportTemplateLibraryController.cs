@@ -10,7 +10,7 @@ namespace Lordetro.Em2s.Application.Reporting.User;
 /// Every template action requires the EditReports grant, including downloads and listing.
 /// </summary>
 [ApiController]
-[ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+[ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
 [Route("api/em2s.reporting/template")]
 [Grant("EditReports")]
 public class ReportTemplateLibraryController : ControllerBase

@@ -7,7 +7,7 @@ namespace Lordetro.Em2s.Application.Reporting.User;
 /// Controller for managing report types.
 /// </summary> 
 [ApiController]
-[ApiExplorerSettings(GroupName = "em2s.reporting.v2")]
+[ApiExplorerSettings(GroupName = ApiGroupNames.ReportingV2)]
 [Route("api/em2s.reporting/types")]
 public class ReportTypeController : ControllerBase
 {
